@@ -30,7 +30,7 @@ namespace BelroTra
                 Product.CloseApp();
                 // The exit code is not checked, so a missing task or a timeout does not stop the
                 // uninstall.
-                Product.Run("schtasks.exe", "/delete /tn EvmeviaOtimizacao /f");
+                Product.Run("schtasks.exe", "/delete /tn " + Product.TaskName + " /f");
                 DeleteFile(Product.DesktopShortcut);
                 DeleteFile(Product.MenuShortcut);
                 DeleteFile(Path.Combine(installDir, Product.ExeName));
